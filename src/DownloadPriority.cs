@@ -1,0 +1,8 @@
+namespace UDM.App;
+
+public enum DownloadPriority
+{
+    Low,
+    Normal,
+    High
+}

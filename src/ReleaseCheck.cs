@@ -1,0 +1,3 @@
+namespace UDM.App;
+
+internal sealed record ReleaseCheck(bool Limited, string? Message, DateTimeOffset? VerifiedTime);
