@@ -26,8 +26,9 @@ while (Console.ReadLine() is { } line && line.Trim() != "quit")
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     switch (words)
     {
-        case ["add", var url, ..] when Uri.TryCreate(url, UriKind.Absolute, out var uri):
-            var added = new DownloadItem(url, Path.GetFullPath(words.Length > 2 ? words[2] : Path.GetFileName(uri.LocalPath)), 4);
+        case ["add", var url, ..] when Uri.TryCreate(url, UriKind.Absolute, out var uri)
+            && (words.Length > 2 ? words[2] : Path.GetFileName(uri.LocalPath)) is { Length: > 0 } file:
+            var added = new DownloadItem(url, Path.GetFullPath(file), 4);
             lock (items)
                 items.Add(added);
             Watch(added);
