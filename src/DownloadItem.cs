@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.IO;
-using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text.Json;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 

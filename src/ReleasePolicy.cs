@@ -1,5 +1,3 @@
-using System.IO;
-using System.Net.Http;
 using System.Text.Json;
 
 namespace UDM.App;
